@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 namespace DalvaLio.Lab{public static class DiskProbe{
  [DllImport("kernel32.dll",EntryPoint="CreateFile",CharSet=CharSet.Unicode,SetLastError=true)] static extern SafeFileHandle CreateFile(string name,uint access,uint share,IntPtr security,uint creation,uint flags,IntPtr template);
  [DllImport("kernel32.dll",SetLastError=true)] static extern bool DeviceIoControl(SafeFileHandle handle,uint code,byte[] input,int inputLength,byte[] output,int outputLength,out int returned,IntPtr overlapped);
- static string Number(long value){return value.ToString(CultureInfo.InvariantCulture);}
  /// <summary>
  /// Starts at 64 KiB, which holds a 128-entry GPT layout, and doubles while Windows answers 122 or
  /// 234, up to 16 MiB. Only the bytes returned are kept.
@@ -17,13 +16,13 @@ namespace DalvaLio.Lab{public static class DiskProbe{
  /// <summary>
  /// DISK_GEOMETRY_EX: BytesPerSector is the uint at 20 and DiskSize the long at 24.
  /// </summary>
- public static Dictionary<string,object> ParseGeometry(byte[] bytes){if(bytes==null||bytes.Length<32)throw new InvalidDataException("Truncated disk geometry");long size=BitConverter.ToInt64(bytes,24);uint bps=BitConverter.ToUInt32(bytes,20);if(size<=0||bps==0)throw new InvalidDataException("Invalid disk geometry");return new Dictionary<string,object>{{"size_bytes",Number(size)},{"logical_sector_bytes",bps}};}
+ public static Dictionary<string,object> ParseGeometry(byte[] bytes){if(bytes==null||bytes.Length<32)throw new InvalidDataException("Truncated disk geometry");long size=BitConverter.ToInt64(bytes,24);uint bps=BitConverter.ToUInt32(bytes,20);if(size<=0||bps==0)throw new InvalidDataException("Invalid disk geometry");return new Dictionary<string,object>{{"size_bytes",VolumeProbe.Number(size)},{"logical_sector_bytes",bps}};}
  /// <summary>
  /// DRIVE_LAYOUT_INFORMATION_EX: style and count, the MBR signature at 8, then 144-byte entries
  /// from 48. Entries of length 0 are unused. Only an MBR disk has an identity candidate, the
  /// signature as eight lowercase hex digits, e.g. "mbr:0a1b2c3d".
  /// </summary>
- public static Dictionary<string,object> ParseLayout(byte[] bytes){if(bytes==null||bytes.Length<48)throw new InvalidDataException("Truncated drive layout header");uint style=BitConverter.ToUInt32(bytes,0),count=BitConverter.ToUInt32(bytes,4);if(style>2)throw new InvalidDataException("Unknown partition style");if(count>4096||48UL+144UL*count>(ulong)bytes.Length)throw new InvalidDataException("Invalid partition count/length");var partitions=new List<Dictionary<string,object>>();for(int i=0;i<count;i++){int at=48+i*144;long offset=BitConverter.ToInt64(bytes,at+8),length=BitConverter.ToInt64(bytes,at+16);if(length==0)continue;if(offset<0||length<0||offset>long.MaxValue-length)throw new InvalidDataException("Invalid partition geometry");var partition=new Dictionary<string,object>{{"offset_bytes",Number(offset)},{"length_bytes",Number(length)},{"partition_number",BitConverter.ToUInt32(bytes,at+24)}};if(style==0)partition["mbr_type"]=bytes[at+32].ToString("X2");partitions.Add(partition);}
+ public static Dictionary<string,object> ParseLayout(byte[] bytes){if(bytes==null||bytes.Length<48)throw new InvalidDataException("Truncated drive layout header");uint style=BitConverter.ToUInt32(bytes,0),count=BitConverter.ToUInt32(bytes,4);if(style>2)throw new InvalidDataException("Unknown partition style");if(count>4096||48UL+144UL*count>(ulong)bytes.Length)throw new InvalidDataException("Invalid partition count/length");var partitions=new List<Dictionary<string,object>>();for(int i=0;i<count;i++){int at=48+i*144;long offset=BitConverter.ToInt64(bytes,at+8),length=BitConverter.ToInt64(bytes,at+16);if(length==0)continue;if(offset<0||length<0||offset>long.MaxValue-length)throw new InvalidDataException("Invalid partition geometry");var partition=new Dictionary<string,object>{{"offset_bytes",VolumeProbe.Number(offset)},{"length_bytes",VolumeProbe.Number(length)},{"partition_number",BitConverter.ToUInt32(bytes,at+24)}};if(style==0)partition["mbr_type"]=bytes[at+32].ToString("X2");partitions.Add(partition);}
   return new Dictionary<string,object>{{"partition_style",new[]{"MBR","GPT","RAW"}[style]},{"partitions",partitions},{"identity_candidate",style==0?"mbr:"+BitConverter.ToUInt32(bytes,8).ToString("x8",CultureInfo.InvariantCulture):null}};}
  /// <summary>
  /// STORAGE_ACCESS_ALIGNMENT_DESCRIPTOR: BytesPerPhysicalSector is the uint at 20.

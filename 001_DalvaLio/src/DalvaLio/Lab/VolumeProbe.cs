@@ -16,7 +16,7 @@ namespace DalvaLio.Lab{public static class VolumeProbe{
  /// Sizes are written as invariant digit strings, so 64-bit values carry no locale separators and
  /// are not rounded by JSON readers that use doubles.
  /// </summary>
- static string Number(long value){return value.ToString(CultureInfo.InvariantCulture);}
+ internal static string Number(long value){return value.ToString(CultureInfo.InvariantCulture);}
  /// <summary>
  /// Layout is a 4-byte count and 4 pad bytes, then 24-byte entries with the disk number at +0,
  /// offset at +8 and length at +16. The size check runs in ulong so a huge count cannot wrap, and
