@@ -280,8 +280,8 @@ internal static class VssProbe
                 if (backupBootSector.Length != 512 || Encoding.ASCII.GetString(backupBootSector, 3, 8) != "NTFS    " ||
                     backupBootSector[510] != 0x55 || backupBootSector[511] != 0xaa)
                     throw new InvalidOperationException("Snapshot last partition sector is not an NTFS backup boot sector");
-                for (int row = 0; row < 512; row++)
-                    if (backupBootSector[row] != firstSector[row])
+                for (int offset = 0; offset < 512; offset++)
+                    if (backupBootSector[offset] != firstSector[offset])
                         throw new InvalidOperationException("NTFS primary/backup boot sector mismatch");
                 snapshots.Add(new { id = added[i], set_id = id, volume = volumes[i],
                     device = p.SnapshotDeviceObject,

@@ -26,9 +26,9 @@ namespace SoldaTia.Export
         static readonly System.Web.Script.Serialization.JavaScriptSerializer Json = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 1048576 };
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern SafeFileHandle CreateFile(string n, uint a, uint s, IntPtr p, uint c, uint f, IntPtr t);
+        static extern SafeFileHandle CreateFile(string name, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool DeviceIoControl(SafeFileHandle h, uint c, IntPtr i, int z, IntPtr o, int b, out int r, IntPtr v);
+        static extern bool DeviceIoControl(SafeFileHandle handle, uint code, IntPtr input, int inSize, IntPtr output, int outSize, out int returned, IntPtr overlapped);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool GetVolumePathName(string path, StringBuilder volume, uint length);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -263,13 +263,13 @@ namespace SoldaTia.Export
                 if ((folder.Attributes & (FileAttributes.ReparsePoint | FileAttributes.Compressed | FileAttributes.Encrypted)) != 0)
                     throw new InvalidDataException("DESTINATION_REDIRECTED_COMPRESSED_OR_ENCRYPTED");
             var pathBuffer = new StringBuilder(1024);
-            var dentry = new StringBuilder(1024);
+            var volumeName = new StringBuilder(1024);
             // This resolves the mount point and then its volume GUID path, which is the form
             // stored under "volume" by the probe.
-            if (!GetVolumePathName(full, pathBuffer, 1024) || !GetVolumeNameForVolumeMountPoint(pathBuffer.ToString(), dentry, 1024))
+            if (!GetVolumePathName(full, pathBuffer, 1024) || !GetVolumeNameForVolumeMountPoint(pathBuffer.ToString(), volumeName, 1024))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             Dictionary<string, object> destinationVolume = null;
-            foreach (var volume in volumes) if (string.Equals(Text(volume["volume"]), dentry.ToString(), StringComparison.OrdinalIgnoreCase))
+            foreach (var volume in volumes) if (string.Equals(Text(volume["volume"]), volumeName.ToString(), StringComparison.OrdinalIgnoreCase))
                 destinationVolume = volume;
             if (destinationVolume == null || !destinationVolume.ContainsKey("extents") || Text(destinationVolume["filesystem"]) != "NTFS")
                 throw new InvalidDataException("DESTINATION_NTFS_REQUIRED");
@@ -282,7 +282,7 @@ namespace SoldaTia.Export
                 var enough = false;
                 // If no Win32_Volume entry matches, enough stays false and the space check fails.
                 foreach (ManagementObject entry in entries) using (entry)
-                    if (string.Equals(Text(entry["DeviceID"]), dentry.ToString(), StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Text(entry["DeviceID"]), volumeName.ToString(), StringComparison.OrdinalIgnoreCase))
                         enough = Number(entry["FreeSpace"]) >= required;
                 if (!enough) throw new IOException("INSUFFICIENT_DESTINATION_SPACE");
             }
