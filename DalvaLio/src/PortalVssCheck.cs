@@ -50,7 +50,7 @@ internal static class PortalVssCheck
         if (a == null) throw new System.IO.InvalidDataException("Array required");
         return a;
     }
-    private static string S(object o)
+    private static string Text(object o)
     {
         return Convert.ToString(o, CultureInfo.InvariantCulture);
     }
@@ -110,7 +110,7 @@ internal static class PortalVssCheck
         // Round-tripping through the serializer turns the probe result into Dictionary and
         // object[] values, the same shapes the expected topology has.
         var raw = Obj(Json.DeserializeObject(Json.Serialize(LabDiskCapture.Observe())));
-        var disks = Arr(Obj(raw["disk_probe"])["disks"]).Select(Obj).Where(d => d.ContainsKey("identity_candidate") && S(d["identity_candidate"]) == S(Obj(expected["disk"])["identity_candidate"])).ToArray();
+        var disks = Arr(Obj(raw["disk_probe"])["disks"]).Select(Obj).Where(d => d.ContainsKey("identity_candidate") && Text(d["identity_candidate"]) == Text(Obj(expected["disk"])["identity_candidate"])).ToArray();
         if (disks.Length != 1) throw new System.IO.InvalidDataException("Source disk identity ambiguous");
         if (disks[0].ContainsKey("error") || disks[0].ContainsKey("alignment_error") || Arr(disks[0]["blockers"]).Length != 0)
             throw new System.IO.InvalidDataException("Native disk probe is blocked");
@@ -119,11 +119,11 @@ internal static class PortalVssCheck
             var v = Obj(raw_volume);
             if (v.ContainsKey("error")) throw new System.IO.InvalidDataException("Volume probe failed");
             var extents = Arr(v["extents"]);
-            if (extents.Any(e => S(Obj(e)["disk_number"]) == S(disks[0]["discovery_index"]))) volumes.Add(v);
+            if (extents.Any(e => Text(Obj(e)["disk_number"]) == Text(disks[0]["discovery_index"]))) volumes.Add(v);
         }
         // Volumes are sorted ordinally by name, so the expected volumes array must list them in
         // that same order.
-        volumes.Sort((a,b)=>string.CompareOrdinal(S(Obj(a)["volume"]),S(Obj(b)["volume"])));
+        volumes.Sort((a,b)=>string.CompareOrdinal(Text(Obj(a)["volume"]),Text(Obj(b)["volume"])));
         // Project keeps only the fields named in expected, in expected's key order. Extra probe
         // fields are ignored, and the serialized comparison below lines up key for key.
         var observed = Obj(Project(new System.Collections.Generic.Dictionary<string, object>{{"disk",disks[0]},{"volumes",volumes.ToArray()}},expected));
@@ -137,7 +137,7 @@ internal static class PortalVssCheck
         using (var s=new System.Management.ManagementObjectSearcher("SELECT ID FROM Win32_ShadowCopy")) {
             s.Options.Timeout=TimeSpan.FromSeconds(15);
             // IDs are reparsed as Guid so their text matches Guid.ToString in the cleanup loop.
-            using (var a=s.Get()) foreach (System.Management.ManagementObject o in a) using(o) present.Add(new Guid(S(o["ID"])).ToString());
+            using (var a=s.Get()) foreach (System.Management.ManagementObject o in a) using(o) present.Add(new Guid(Text(o["ID"])).ToString());
         }
         return present;
     }
@@ -181,7 +181,7 @@ internal static class PortalVssCheck
         bool retain = command.ContainsKey("retain_after_scan") && command["retain_after_scan"] is bool && (bool)command["retain_after_scan"];
         if (command.ContainsKey("retain_after_scan") && (!source || !retain)) throw new System.IO.InvalidDataException("Invalid retained scan command");
         bool scanDone = false;
-        string checkId = S(command["check_id"]);
+        string checkId = Text(command["check_id"]);
         var lease = new SnapshotLease(checkId, Convert.ToInt64(command["expires_at"]), Now(), Window(command));
         var elapsed = System.Diagnostics.Stopwatch.StartNew();
         System.Collections.Generic.Dictionary<string, System.IO.Stream> snapshots =
@@ -195,7 +195,7 @@ internal static class PortalVssCheck
                 foreach (Guid id in owned)
                 {
                     VssSnapshotProperties p = backup.GetSnapshotProperties(id);
-                    if (p.SnapshotSetId.ToString() != S(result["snapshot_set_id"]))
+                    if (p.SnapshotSetId.ToString() != Text(result["snapshot_set_id"]))
                         throw new System.IO.InvalidDataException("Snapshot generation lost");
                     System.IO.Stream raw=OpenSnapshot(p.SnapshotDeviceObject);
                     if (maps.ContainsKey(p.OriginalVolumeName))
@@ -221,7 +221,7 @@ internal static class PortalVssCheck
                 if(!lease.Apply(response,sequence,Now(),elapsed.ElapsedMilliseconds)){
                     // A SOURCE_SCAN_COMPLETE release is accepted only after the scan result has
                     // been recorded.
-                    if(S(response["reason"])=="SOURCE_SCAN_COMPLETE"){if(!source||!result.ContainsKey("source_scan"))throw new System.IO.InvalidDataException("Unfinished source scan release");}
+                    if(Text(response["reason"])=="SOURCE_SCAN_COMPLETE"){if(!source||!result.ContainsKey("source_scan"))throw new System.IO.InvalidDataException("Unfinished source scan release");}
                     result["release_reason"]=response["reason"];
                     break;
                 }
@@ -240,8 +240,8 @@ internal static class PortalVssCheck
                                     // A read request must hold exactly these seven keys: kind,
                                     // generation_id, snapshot_set_id, disk_id, request_id, offset
                                     // and length. Each binding must match this generation.
-                                    if(request.Count!=7||S(request["kind"])!="source-read"||S(request["generation_id"])!=checkId||S(request["snapshot_set_id"])!=S(result["snapshot_set_id"])||S(request["disk_id"])!=S(Obj(command["recipe"])["source_disk_identity"]))throw new System.IO.InvalidDataException("Snapshot payload binding mismatch");
-                                    Guid request_id;if(!Guid.TryParseExact(S(request["request_id"]),"D",out request_id))throw new System.IO.InvalidDataException("Read request identity required");
+                                    if(request.Count!=7||Text(request["kind"])!="source-read"||Text(request["generation_id"])!=checkId||Text(request["snapshot_set_id"])!=Text(result["snapshot_set_id"])||Text(request["disk_id"])!=Text(Obj(command["recipe"])["source_disk_identity"]))throw new System.IO.InvalidDataException("Snapshot payload binding mismatch");
+                                    Guid request_id;if(!Guid.TryParseExact(Text(request["request_id"]),"D",out request_id))throw new System.IO.InvalidDataException("Read request identity required");
                                     if(!(request["offset"] is int) && !(request["offset"] is long))throw new System.IO.InvalidDataException("Read offset required");
                                     long offset=Convert.ToInt64(request["offset"]);byte[] payload=reader.ReadChunk(offset);
                                     // The serializer gives int for small numbers and long for
@@ -280,7 +280,7 @@ internal static class PortalVssCheck
                 // its first sector can still be read.
                 foreach (Guid id in owned) {
                     VssSnapshotProperties p=backup.GetSnapshotProperties(id);
-                    if(p.SnapshotSetId.ToString()!=S(result["snapshot_set_id"]))throw new System.IO.InvalidDataException("Snapshot generation lost");
+                    if(p.SnapshotSetId.ToString()!=Text(result["snapshot_set_id"]))throw new System.IO.InvalidDataException("Snapshot generation lost");
                     if(VssProbe.ReadNative(p.SnapshotDeviceObject,512,0L,true).Length!=512)throw new System.IO.EndOfStreamException("Snapshot unavailable");
                 }
                 sequence++;
@@ -294,7 +294,7 @@ internal static class PortalVssCheck
                         VerifyMaps(maps,paths,()=>{if(!lease.Alive(Now(),elapsed.ElapsedMilliseconds))throw new System.IO.InvalidDataException("LEASE_EXPIRED");});
                         if(retain)result["source_stability_probe"]=new{checked_bytes=scan.VerifyRetainedPrefix(),scope="first-gib-source-only",full_readback_verified=false,target_verified=false};
                         scanDone=true;
-                        long sizeBytes=long.Parse(S(Obj(command["recipe"])["size_bytes"]));
+                        long sizeBytes=long.Parse(Text(Obj(command["recipe"])["size_bytes"]));
                         result["source_scan"]=new{
                             complete=true,
                             size_bytes=sizeBytes.ToString(CultureInfo.InvariantCulture),
@@ -310,7 +310,7 @@ internal static class PortalVssCheck
         {
             // Recording the diagnostic may not replace the original exception, so its own failures
             // only set a flag.
-            if(reader!=null) { try {sourceDiagnostic.RecordFailure(result,S(Obj(command["recipe"])["source_disk_identity"]),reader);} catch {result["source_read_diagnostic_unavailable"]=true;} }
+            if(reader!=null) { try {sourceDiagnostic.RecordFailure(result,Text(Obj(command["recipe"])["source_disk_identity"]),reader);} catch {result["source_read_diagnostic_unavailable"]=true;} }
             throw;
         }
         finally
@@ -346,27 +346,27 @@ internal static class PortalVssCheck
                 while((c=Console.In.Read())!=-1){if(raw.Length>=512*1024)throw new System.IO.InvalidDataException("Command too large");raw.Append((char)c);}
             }
             var command=Obj(Json.DeserializeObject(raw.ToString()));
-            if(S(command["kind"])!=(hold?"vss-generation-v1":"vss-check-v1"))throw new System.IO.InvalidDataException("Unsupported command");
+            if(Text(command["kind"])!=(hold?"vss-generation-v1":"vss-check-v1"))throw new System.IO.InvalidDataException("Unsupported command");
             foreach(string key in new[]{"check_id","job_id","device_id","installation_id"}) {
                 Guid parsed;
                 // The round-trip comparison accepts only the lowercase hyphenated "D" form, e.g.
                 // no braces and no uppercase.
-                if(!Guid.TryParseExact(S(command[key]),"D",out parsed)||parsed.ToString()!=S(command[key]))throw new System.IO.InvalidDataException("Invalid binding ID");
+                if(!Guid.TryParseExact(Text(command[key]),"D",out parsed)||parsed.ToString()!=Text(command[key]))throw new System.IO.InvalidDataException("Invalid binding ID");
             }
             Deadline(command);
-            string recipe=S(Obj(command["recipe"])["recipe"]);
+            string recipe=Text(Obj(command["recipe"])["recipe"]);
             bool allocated=recipe=="bios-mbr512-ntfs-allocated-v2";
             if(!allocated && recipe!="bios-mbr512-ntfs-v1")throw new System.IO.InvalidDataException("Unsupported snapshot recipe");
-            var volumes = Arr(Obj(command["recipe"])["segments"]).Select(Obj).Where(s => S(s["kind"]) == "snapshot_volume").ToArray();
+            var volumes = Arr(Obj(command["recipe"])["segments"]).Select(Obj).Where(s => Text(s["kind"]) == "snapshot_volume").ToArray();
             if (volumes.Length < 1 || volumes.Length > 4) throw new System.IO.InvalidDataException("Unsupported snapshot set");
             foreach(var v in volumes) {
-                string volume=S(v["volume"]);
+                string volume=Text(v["volume"]);
                 // 11 prefix characters, a 36-character GUID and "}\" give a length of 49.
                 if(volume.Length!=49 || !volume.StartsWith("\\\\?\\Volume{") || !volume.EndsWith("}\\"))
                     throw new System.IO.InvalidDataException("Invalid snapshot volume");
                 // This throws FormatException when the braces do not enclose a GUID.
                 Guid.Parse(volume.Substring(11,36));
-                long length=long.Parse(S(v["length_bytes"]));
+                long length=long.Parse(Text(v["length_bytes"]));
                 // The length must be at least 64 KiB and a multiple of 512, because a 65536-byte
                 // prefix and the last 512-byte sector are read below.
                 if(length<65536 || length%512!=0)
@@ -383,7 +383,7 @@ internal static class PortalVssCheck
             bool recover=hold&&command.ContainsKey("recover_previous_generation_id");
             // Recovery requires that no shadow copies exist at all. Otherwise the query still
             // runs, so a WMI failure stops the run before any snapshot is made.
-            if(recover){System.Guid.ParseExact(S(command["recover_previous_generation_id"]),"D");if(Shadows().Count!=0)throw new System.IO.InvalidDataException("Recovery requires no existing snapshots");}
+            if(recover){System.Guid.ParseExact(Text(command["recover_previous_generation_id"]),"D");if(Shadows().Count!=0)throw new System.IO.InvalidDataException("Recovery requires no existing snapshots");}
             else Shadows();
             bool transactionComplete=false;
             using(IVssBackupComponents backup=VssFactoryProvider.Default.GetVssFactory().CreateVssBackupComponents()){
@@ -394,7 +394,7 @@ internal static class PortalVssCheck
                 backup.SetBackupState(false, true, VssBackupType.Copy, false);
                 backup.GatherWriterMetadata();
                 foreach (object required in Arr(command["required_writers"])) {
-                    if (!backup.WriterMetadata.Any(w => w.WriterName == S(required))) throw new System.InvalidOperationException("Required VSS writer missing");
+                    if (!backup.WriterMetadata.Any(w => w.WriterName == Text(required))) throw new System.InvalidOperationException("Required VSS writer missing");
                 }
                 // Writer states are recorded before the set starts. In recovery each writer must
                 // be Stable or WaitingForBackupComplete.
@@ -402,7 +402,7 @@ internal static class PortalVssCheck
                 result["recover_previous_generation_id"]=recover?command["recover_previous_generation_id"]:null;
                 if(recover){
                     foreach(object w in Arr(Json.DeserializeObject(Json.Serialize(result["writers_before"])))){
-                        if(S(Obj(w)["state"])!="Stable" && S(Obj(w)["state"])!="WaitingForBackupComplete")throw new System.IO.InvalidDataException("Unsupported writer recovery state");
+                        if(Text(Obj(w)["state"])!="Stable" && Text(Obj(w)["state"])!="WaitingForBackupComplete")throw new System.IO.InvalidDataException("Unsupported writer recovery state");
                     }
                 }
                 // The deadline is checked again, because gathering writer metadata can take a long
@@ -410,7 +410,7 @@ internal static class PortalVssCheck
                 Deadline(command);
                 Guid setId=backup.StartSnapshotSet();result["snapshot_set_id"]=setId.ToString();
                 foreach(var v in volumes)
-                    owned.Add(backup.AddToSnapshotSet(S(v["volume"])));
+                    owned.Add(backup.AddToSnapshotSet(Text(v["volume"])));
                     backup.PrepareForBackup();
                     VssProbe.Writers(backup,false);
                     // A final deadline check before the snapshot is actually committed.
@@ -425,8 +425,8 @@ internal static class PortalVssCheck
                     for(int i=0;i<owned.Count;i++){
                         VssSnapshotProperties p=backup.GetSnapshotProperties(owned[i]);
                         var segment=volumes[i];
-                        long expectedLength=long.Parse(S(segment["length_bytes"]));
-                        if(p.SnapshotSetId!=setId || p.OriginalVolumeName!=S(segment["volume"]))
+                        long expectedLength=long.Parse(Text(segment["length_bytes"]));
+                        if(p.SnapshotSetId!=setId || p.OriginalVolumeName!=Text(segment["volume"]))
                             throw new System.IO.InvalidDataException("Snapshot binding mismatch");
                         byte[] prefix=VssProbe.ReadNative(p.SnapshotDeviceObject,65536,0L,true);
                         byte[] suffix=VssProbe.ReadNative(p.SnapshotDeviceObject,512,expectedLength-512,true);
@@ -434,16 +434,16 @@ internal static class PortalVssCheck
                         var boot=new byte[512];Array.Copy(prefix,boot,512);
                         // The primary boot sector and the copy in the volume's last 512 bytes must
                         // both hash to the one expected value.
-                        if(Hash(boot)!=S(segment["boot_sector_sha256"]) || Hash(suffix)!=S(segment["boot_sector_sha256"]))
+                        if(Hash(boot)!=Text(segment["boot_sector_sha256"]) || Hash(suffix)!=Text(segment["boot_sector_sha256"]))
                             throw new System.IO.InvalidDataException("Snapshot boot geometry changed");
                         var snapshot=new System.Collections.Generic.Dictionary<string, object>{
                             {"id",owned[i].ToString()},{"set_id",setId.ToString()},
-                            {"volume",S(segment["volume"])},{"length_bytes",S(segment["length_bytes"])},
+                            {"volume",Text(segment["volume"])},{"length_bytes",Text(segment["length_bytes"])},
                             {"boot_sector_sha256",Hash(boot)},{"backup_boot_sha256",Hash(suffix)},
                             {"prefix_bytes",prefix.Length},{"prefix_sha256",Hash(prefix)}};
                         if(allocated){
                             int bytesPerCluster=Convert.ToInt32(segment["ntfs_cluster_bytes"]);
-                            long totalClusters=long.Parse(S(segment["ntfs_cluster_count"]));
+                            long totalClusters=long.Parse(Text(segment["ntfs_cluster_count"]));
                             // Cluster size is bytes per sector (UInt16 at boot offset 11) times
                             // sectors per cluster (byte at offset 13), e.g. 512 × 8 = 4096. The
                             // count leaves out the final 512 bytes, e.g. (1073741824 − 512) / 4096
@@ -457,7 +457,7 @@ internal static class PortalVssCheck
                             maps_paths.Add(p.OriginalVolumeName,p.SnapshotDeviceObject);
                             snapshot["allocation"]=new{
                                 recipe="ntfs-bitmap-zero-free-v1",
-                                sha256=map.Sha256,cluster_count=S(map.Clusters),cluster_bytes=map.ClusterBytes};
+                                sha256=map.Sha256,cluster_count=Text(map.Clusters),cluster_bytes=map.ClusterBytes};
                         }
                         snapshots.Add(snapshot);
                     }
@@ -486,9 +486,9 @@ internal static class PortalVssCheck
                                     if(ws.Length==0)return false;
                                     var seen=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
                                     foreach(object x in ws){var w=Obj(x);
-                                        if(!seen.Add(S(w["name"]))||S(w["state"])!="Stable"||S(w["failure"])!="Success")return false;}
+                                        if(!seen.Add(Text(w["name"]))||Text(w["state"])!="Stable"||Text(w["failure"])!="Success")return false;}
                                     foreach(object x in Arr(command["required_writers"]))
-                                        if(!seen.Contains(S(x)))return false;
+                                        if(!seen.Contains(Text(x)))return false;
                                     return true;
                                 },errors);
                         }
