@@ -74,7 +74,7 @@ internal static class PortalVssCheck
 
     private static void Deadline(System.Collections.Generic.Dictionary<string, object> c)
     {
-        long now = (long)(DateTime.UtcNow.Ticks - new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).Ticks) / TimeSpan.TicksPerSecond;
+        long now = (DateTime.UtcNow.Ticks - new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).Ticks) / TimeSpan.TicksPerSecond;
         long expires = Convert.ToInt64(c["expires_at"]);
         // expires_at is Unix seconds and must fall in (now, now + window].
         if (expires <= now || expires > now + Window(c))
@@ -144,8 +144,7 @@ internal static class PortalVssCheck
 
     private static long Now()
     {
-        DateTime n=DateTime.UtcNow;
-        return (n.Ticks-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).Ticks)/TimeSpan.TicksPerSecond;
+        return (DateTime.UtcNow.Ticks-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).Ticks)/TimeSpan.TicksPerSecond;
     }
     private static string Line(int limit)
     {

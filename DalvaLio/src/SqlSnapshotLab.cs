@@ -28,7 +28,7 @@ sealed class SqlSnapshotLab : IDisposable {
   if(Directory.Exists(root))throw new InvalidOperationException("Fixture root already exists");
   // NetworkService gets inherited Modify on the root, so the data, log and copy files under it
   // carry the same right.
-  Directory.CreateDirectory(root);var ace=Directory.GetAccessControl(root);ace.AddAccessRule(new FileSystemAccessRule((IdentityReference)new SecurityIdentifier(WellKnownSidType.NetworkServiceSid,null),FileSystemRights.Modify,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));Directory.SetAccessControl(root,ace);Directory.CreateDirectory(Path.Combine(root,"copy"));
+  Directory.CreateDirectory(root);var ace=Directory.GetAccessControl(root);ace.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkServiceSid,null),FileSystemRights.Modify,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));Directory.SetAccessControl(root,ace);Directory.CreateDirectory(Path.Combine(root,"copy"));
   originals["data"]=Path.Combine(root,"source.mdf");originals["log"]=Path.Combine(root,"source.ldf");copies["data"]=Path.Combine(root,@"copy\snapshot.mdf");copies["log"]=Path.Combine(root,@"copy\snapshot.ldf");
   // Fixed sizes with growth off keep both files at 32 MB and 16 MB, under the 64 MiB per-file
   // bound in CopySnapshot.

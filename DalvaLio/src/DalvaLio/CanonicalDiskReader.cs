@@ -123,14 +123,14 @@ public sealed class CanonicalDiskReader {
                 // Clusters cover (VolumeLength - 512) rounded down, so a tail stays unmapped. For
                 // example, 1,000,000,512 bytes with 4096-byte clusters gives 244140 clusters,
                 // mapping 999,997,440 bytes and leaving a 3,072-byte tail.
-                long mapped = map.Clusters * (long)map.ClusterBytes;
+                long mapped = map.Clusters * map.ClusterBytes;
                 long allocatedBytes = 0, zeroes = 0, preserved = 0;
                 for (long at = relativeFrom; at < relativeTo; ) {
                     if (at >= mapped) { preserved += relativeTo - at; break; }
                     long cluster = at / map.ClusterBytes;
                     // Steps to the next cluster boundary, so a piece starting mid-cluster is
                     // counted partially.
-                    long next = Math.Min(relativeTo, (cluster + 1) * (long)map.ClusterBytes);
+                    long next = Math.Min(relativeTo, (cluster + 1) * map.ClusterBytes);
                     if (map.Allocated(cluster)) allocatedBytes += next - at; else zeroes += next - at;
                     at = next;
                 }

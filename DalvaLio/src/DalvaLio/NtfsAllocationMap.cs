@@ -39,9 +39,9 @@ namespace DalvaLio {
         public void Mask(byte[] bytes, int offset, int count, long volumeOffset) {
             if (bytes == null || offset < 0 || count < 0 || offset > bytes.Length - count || volumeOffset < 0 || volumeOffset > VolumeLength - count)
                 throw new InvalidDataException("Read outside snapshot volume");
-            long end = volumeOffset + count; long mapped = Clusters * (long)ClusterBytes;
+            long end = volumeOffset + count; long mapped = Clusters * ClusterBytes;
             for (long at = volumeOffset; at < end && at < mapped; ) {
-                long cluster = at / ClusterBytes, next = Math.Min(end, (cluster + 1) * (long)ClusterBytes);
+                long cluster = at / ClusterBytes, next = Math.Min(end, (cluster + 1) * ClusterBytes);
                 if (!Allocated(cluster)) Array.Clear(bytes, offset + (int)(at - volumeOffset), (int)(next - at));
                 at = next;
             }
