@@ -297,7 +297,7 @@ internal static class PortalVssCheck
                         result["source_scan"]=new{
                             complete=true,
                             size_bytes=sizeBytes.ToString(CultureInfo.InvariantCulture),
-                            chunk_count=(sizeBytes+1048576-1)/1048576,
+                            chunk_count=(sizeBytes+DalvaLio.CanonicalDiskReader.ChunkSize-1)/DalvaLio.CanonicalDiskReader.ChunkSize,
                             disk_sha256=batch["disk_sha256"],chunk_map_sha256=batch["chunk_map_sha256"]};
                     }
                 }
